@@ -87,17 +87,18 @@ namespace BlpServer
 
             for (int index = 0; index < securities.Count; index++)
             {
+                var security = (string)securities[index];
                 var fieldData = new JObject();
                 foreach (string field in fields)
                 {
-                    var value = service?[(string)securities[index]]?[field];
+                    var value = service?[security]?[field];
                     if (value != null)
                     {
                         fieldData[field] = value.DeepClone();
                     }
                 }
 
-                var securityData = new JObject { ["security"] = securities[index].DeepClone(), ["fieldData"] = fieldData };
+                var securityData = new JObject { ["security"] = security, ["fieldData"] = fieldData };
                 var body = new JObject { ["securityData"] = new JArray(securityData) };
                 var evt = new JObject
                 {
