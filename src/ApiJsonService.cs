@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 
 using Newtonsoft.Json.Linq;
@@ -34,8 +35,20 @@ namespace Bloomberg.ApiService
             // The message fetch runs and blocks here, on the calling thread, before the conversion
             // task starts; connection and validation errors are thrown directly rather than
             // through the returned task.
+            var firstBatch = apiService.GetResponseMessages(requestName, requestInitializer);
+            var messages = firstBatch.Result;
+
+            // With partial delivery on, later batches are read until an empty one, so the whole
+            // response is merged and its session stopped.
+            var batch = messages;
+            while (DeliverPartialPayload && batch.Any())
+            {
+                batch = apiService.GetMoreResponseMessages(firstBatch.AsyncState).Result;
+                messages = messages.Concat(batch);
+            }
+
             return Task.Factory.StartNew(GetJsonObjectFromMessages,
-                                         apiService.GetResponseMessages(requestName, requestInitializer).Result);            
+                                         messages);
         }
         #endregion
 

@@ -64,8 +64,7 @@ namespace Bloomberg.ApiService
             var obj = token as JObject;
             JToken subToken = null;
 
-            // A non-object token, such as a JArray, never gets the lookup, so a new node is always
-            // created.
+            // A non-object token, such as a JArray, never gets the lookup.
             if ((obj == null) ||
                 !obj.TryGetValue(elementName,
                                  StringComparison.InvariantCulture,
@@ -81,11 +80,16 @@ namespace Bloomberg.ApiService
                 }
                 else
                 {
+                    // An array item that is itself an array is filled in place, as a JArray
+                    // takes no named property.
                     subToken = !element.IsArray
                                ? new JObject()
-                               : (JToken)new JArray();
+                               : (token as JArray) ?? (JToken)new JArray();
 
-                    token[elementName] = subToken;
+                    if (subToken != token)
+                    {
+                        token[elementName] = subToken;
+                    }
                 }
             }
 

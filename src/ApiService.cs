@@ -91,24 +91,33 @@ namespace Bloomberg.ApiService
                     "Failed to start session.");
             }
 
-            if (!session.OpenService(ServiceUri))
-            {
-                throw new ApiServiceException(
-                    ApiServiceExceptionReasonEnum.OpenServiceFailed,
-                    $"Failed to open service '{ServiceUri ?? "NULL"}'.");
-            }
-
-            var request = session.GetService(ServiceUri)
-                                 .CreateRequest(requestName);
-
-            if (requestInitializer != null)
-            {
-                requestInitializer(request);
-            }
-
             var correlationId = new CorrelationID();
 
-            session.SendRequest(request, correlationId);
+            // A started session is stopped when the request cannot be sent.
+            try
+            {
+                if (!session.OpenService(ServiceUri))
+                {
+                    throw new ApiServiceException(
+                        ApiServiceExceptionReasonEnum.OpenServiceFailed,
+                        $"Failed to open service '{ServiceUri ?? "NULL"}'.");
+                }
+
+                var request = session.GetService(ServiceUri)
+                                     .CreateRequest(requestName);
+
+                if (requestInitializer != null)
+                {
+                    requestInitializer(request);
+                }
+
+                session.SendRequest(request, correlationId);
+            }
+            catch
+            {
+                session.Stop();
+                throw;
+            }
 
             // The state travels with the task so later calls can pick up further partial batches
             // from the same session.
@@ -161,8 +170,10 @@ namespace Bloomberg.ApiService
                         wantToQuit = asyncState.IsDone = true;
                         break;
                     case Event.EventType.TIMEOUT:
-                        // IsDone is set before the throw so no later call reads from this session.
+                        // IsDone is set and the session stopped before the throw so no later call
+                        // reads from this session.
                         wantToQuit = asyncState.IsDone = true;
+                        asyncState.Session.Stop();
                         throw new ApiServiceException(
                             ApiServiceExceptionReasonEnum.ServiceTimeout,
                             "Service timed out.");

@@ -22,7 +22,7 @@ namespace Bloomberg.ApiService
         #endregion        
         #region Public Methods
         /// <summary>
-        /// Returns one JObject built from all the messages collected in the first batch.
+        /// Returns one JObject built from all the messages of the response, every partial batch included.
         /// </summary>
         Task<JObject> GetResponseAsJson(string requestName, Action<Bloomberglp.Blpapi.Request> requestInitializer = null);
         #endregion        

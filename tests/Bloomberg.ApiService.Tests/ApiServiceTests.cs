@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 
 using Bloomberglp.Blpapi;
@@ -31,10 +32,12 @@ namespace Bloomberg.ApiService.Tests
         }
 
         #region Jobs
-        [Fact]
-        public async Task GetResponseAsJson_MergesEveryMessageIntoOneObject()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task GetResponseAsJson_MergesEveryMessageIntoOneObject(bool deliverPartialPayload)
         {
-            var apiJsonService = new ApiJsonService() { Host = "localhost", Port = server.Port, ServiceUri = ReferenceDataUri };
+            var apiJsonService = new ApiJsonService() { Host = "localhost", Port = server.Port, ServiceUri = ReferenceDataUri, DeliverPartialPayload = deliverPartialPayload };
 
             var response = await apiJsonService.GetResponseAsJson(RequestName, ReferenceData(Securities[0], Securities[1]));
 
@@ -121,9 +124,11 @@ namespace Bloomberg.ApiService.Tests
             var noSecurities = apiService.GetResponseMessages(RequestName, ReferenceData());
             var timeout = await Assert.ThrowsAsync<ApiServiceException>(() => noSecurities);
             Assert.Equal(ApiServiceExceptionReasonEnum.ServiceTimeout, timeout.ApiServiceExceptionReason);
+            Assert.Equal(0, OpenConnections());
 
             apiService.ServiceUri = "//blp/mktdata";
             AssertReason(ApiServiceExceptionReasonEnum.OpenServiceFailed, () => apiService.GetResponseMessages(RequestName));
+            Assert.Equal(0, OpenConnections());
 
             server.Dispose();
             AssertReason(ApiServiceExceptionReasonEnum.StartSessionFailed, () => apiService.GetResponseMessages(RequestName));
@@ -155,6 +160,17 @@ namespace Bloomberg.ApiService.Tests
         private static IEnumerable<string> SecuritiesIn(IEnumerable<Message> messages)
         {
             return messages.Select(m => Securities.Single(security => m.ToString().Contains(security)));
+        }
+
+        /// <summary>
+        /// Counts the client connections to the server that are still open, one for each session not stopped.
+        /// </summary>
+        private int OpenConnections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties()
+                                     .GetActiveTcpConnections()
+                                     .Count(connection => (connection.RemoteEndPoint.Port == server.Port) &&
+                                                          (connection.State == TcpState.Established));
         }
 
         private static ApiServiceException AssertReason(ApiServiceExceptionReasonEnum reason, Action action)
