@@ -84,7 +84,7 @@ namespace Bloomberg.ApiService
                     // takes no named property.
                     subToken = !element.IsArray
                                ? new JObject()
-                               : (token as JArray) ?? (JToken)new JArray();
+                               : (token as JArray) ?? new JArray();
 
                     if (subToken != token)
                     {
